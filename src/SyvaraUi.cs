@@ -22,7 +22,7 @@ namespace Syvara.PcRemote
                 return;
             }
             // Must precede creating any window so the forms render at real pixel size and
-            // DeviceDpi gives the scale used in painting.
+            // the Graphics DPI gives the scale used in painting.
             SetProcessDPIAware();
             Application.EnableVisualStyles();
             // Must run before any control is created; WinForms throws InvalidOperationException
@@ -112,7 +112,7 @@ namespace Syvara.PcRemote
             NeonPalette.Smooth(g);
             // k is the DPI scale factor, e.g. 144 DPI gives 1.5; all pixel offsets below are
             // multiplied by it.
-            float k = DeviceDpi / 96f;
+            float k = e.Graphics.DpiX / 96f;
             // Without transparency, the area outside the rounded shape is filled with the parent's
             // colour so the corners blend in.
             Color back = Parent != null ? Parent.BackColor : NeonPalette.Deep;
@@ -169,7 +169,7 @@ namespace Syvara.PcRemote
             BackColor = NeonPalette.Deep;
         }
 
-        float K { get { return DeviceDpi / 96f; } }
+        float K { get { using (Graphics g = CreateGraphics()) return g.DpiX / 96f; } }
 
         public Rectangle PortraitBounds
         {
@@ -301,13 +301,13 @@ namespace Syvara.PcRemote
             BackColor = NeonPalette.Panel;
         }
 
-        public int HeaderHeight { get { return (int)(60 * DeviceDpi / 96f); } }
+        public int HeaderHeight { get { using (Graphics g = CreateGraphics()) return (int)(60 * g.DpiX / 96f); } }
 
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
             NeonPalette.Smooth(g);
-            float k = DeviceDpi / 96f;
+            float k = e.Graphics.DpiX / 96f;
             Color back = Parent != null ? Parent.BackColor : NeonPalette.Night;
             using (SolidBrush bb = new SolidBrush(back)) g.FillRectangle(bb, ClientRectangle);
 
@@ -354,7 +354,7 @@ namespace Syvara.PcRemote
         {
             Graphics g = e.Graphics;
             NeonPalette.Smooth(g);
-            float k = DeviceDpi / 96f;
+            float k = e.Graphics.DpiX / 96f;
             Color back = Parent != null ? Parent.BackColor : NeonPalette.Night;
             using (SolidBrush bb = new SolidBrush(back)) g.FillRectangle(bb, ClientRectangle);
 
@@ -402,7 +402,7 @@ namespace Syvara.PcRemote
         {
             Graphics g = e.Graphics;
             NeonPalette.Smooth(g);
-            float k = DeviceDpi / 96f;
+            float k = e.Graphics.DpiX / 96f;
             Color back = Parent != null ? Parent.BackColor : NeonPalette.Panel;
             using (SolidBrush bb = new SolidBrush(back)) g.FillRectangle(bb, ClientRectangle);
             // Radius is in 96 DPI pixels and is scaled by k.
@@ -438,7 +438,7 @@ namespace Syvara.PcRemote
             if (m.Msg != 0x000F || Width < 8 || Height < 8) return; // WM_PAINT
             using (Graphics g = Graphics.FromHwnd(Handle))
             {
-                float k = DeviceDpi / 96f;
+                float k = g.DpiX / 96f;
                 int area = (int)(26 * k);
                 using (SolidBrush back = new SolidBrush(BackColor))
                     g.FillRectangle(back, Width - area - 1, 1, area, Height - 2);
