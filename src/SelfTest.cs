@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -20,7 +21,7 @@ namespace Syvara.PcRemote
                 Rectangle box;
                 using (Bitmap canvas = new Bitmap(1, 1))
                 using (Graphics g = Graphics.FromImage(canvas))
-                    box = CaptionOverlay.MeasureLayout(g, string.Join("\n", new string[40]).Replace("\n", "A caption line\n"), ref size, screen, 82);
+                    box = CaptionOverlay.MeasureLayout(g, string.Concat(Enumerable.Repeat("A caption line\n", 40)), ref size, screen, 82);
                 return size < 32 && screen.Contains(box) ? null : "font " + size + " px, box " + box;
             });
             failed += Check("caption style save and load", delegate

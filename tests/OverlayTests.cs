@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 using static Syvara.PcRemote.Tests.Probe;
@@ -16,7 +17,7 @@ namespace Syvara.PcRemote.Tests
             using (Graphics g = Graphics.FromImage(canvas))
             {
                 int size = 64;
-                Rectangle tall = CaptionOverlay.MeasureLayout(g, string.Join("\n", new string[30]).Replace("\n", "Satır\n"), ref size, new Rectangle(0, 0, 800, 400), 50);
+                Rectangle tall = CaptionOverlay.MeasureLayout(g, string.Concat(Enumerable.Repeat("Satır\n", 30)), ref size, new Rectangle(0, 0, 800, 400), 50);
                 Assert.True(size < 64);
                 Assert.True(tall.Top >= 8 && tall.Bottom <= 392, tall.ToString());
 

@@ -20,7 +20,8 @@ namespace Syvara.PcRemote.Tests
         {
             known.Show();
             Set(form, "region", Area);
-            Until(() => { Application.DoEvents(); return true; });
+            // Lets the known window reach the screen before a pull reads it.
+            for (int i = 0; i < 10; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
         }
 
         public void Dispose() { form.Dispose(); known.Dispose(); }

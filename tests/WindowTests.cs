@@ -63,11 +63,12 @@ namespace Syvara.PcRemote.Tests
             using (MainForm form = new MainForm())
             {
                 form.Show();
-                string shown = null;
-                WhenShown(f => f.Text == "ONİJARV · PC kurulumu", f => { shown = Find(f, (string)typeof(MainForm).GetField("HELP_TEXT", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetRawConstantValue()) == null ? "" : "guide"; f.Close(); });
+                string guide = (string)typeof(MainForm).GetField("HELP_TEXT", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetRawConstantValue();
+                bool shown = false;
+                WhenShown(f => f.Text == "ONİJARV · PC kurulumu", f => { shown = Find(f, guide) is TextBox; f.Close(); });
                 Get<NeonButton>(form, "help").PerformClick();
                 Rethrow();
-                Assert.Equal("guide", shown);
+                Assert.True(shown);
             }
         }
 
