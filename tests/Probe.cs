@@ -69,6 +69,8 @@ namespace Syvara.PcRemote.Tests
             NeonCombo networks = Get<NeonCombo>(form, "networks");
             networks.Items.Add("lo · 127.0.0.1");
             networks.SelectedIndex = networks.Items.Count - 1;
+            // Started without a private address, the window disabled sharing; with one it stays enabled.
+            Get<NeonButton>(form, "start").Enabled = true;
             Application.DoEvents();
             return form;
         }
