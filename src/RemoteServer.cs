@@ -88,9 +88,10 @@ namespace Syvara.PcRemote
         {
             while (!stopped)
             {
+                TcpClient client = null;
                 try
                 {
-                    TcpClient client = listener.AcceptTcpClient();
+                    client = listener.AcceptTcpClient();
                     // Connections from non-private addresses are dropped before any TLS work.
                     if (!Wire.PrivateAddress(((IPEndPoint)client.Client.RemoteEndPoint).Address))
                     { client.Close(); continue; }
@@ -105,7 +106,13 @@ namespace Syvara.PcRemote
                         finally { Interlocked.Decrement(ref workers); }
                     });
                 }
-                catch (SocketException) { if (!stopped) Status("Yerel ağ bağlantısı kesildi."); break; }
+                catch (SocketException error)
+                {
+                    // A peer that resets while it is being accepted ends only its own connection.
+                    if (client != null) client.Close();
+                    if (client != null || error.SocketErrorCode == SocketError.ConnectionReset || error.SocketErrorCode == SocketError.ConnectionAborted) continue;
+                    if (!stopped) Status("Yerel ağ bağlantısı kesildi."); break;
+                }
                 catch (ObjectDisposedException) { break; }
             }
         }
