@@ -109,8 +109,8 @@ namespace Syvara.PcRemote
                 catch (SocketException error)
                 {
                     // A peer that resets while it is being accepted ends only its own connection.
-                    if (client != null) client.Close();
-                    if (client != null || error.SocketErrorCode == SocketError.ConnectionReset || error.SocketErrorCode == SocketError.ConnectionAborted) continue;
+                    if (client != null) { client.Close(); continue; }
+                    if (error.SocketErrorCode == SocketError.ConnectionReset || error.SocketErrorCode == SocketError.ConnectionAborted) continue;
                     if (!stopped) Status("Yerel ağ bağlantısı kesildi."); break;
                 }
                 catch (ObjectDisposedException) { break; }
