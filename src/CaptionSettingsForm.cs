@@ -10,10 +10,10 @@ namespace Syvara.PcRemote
         private readonly CaptionStyle initial;
         private CaptionStyle current;
         private bool syncing;
-        private readonly Color backdrop = Color.FromArgb(11, 21, 24);
-        private readonly Color card = Color.FromArgb(18, 35, 39);
-        private readonly Color mint = Color.FromArgb(163, 243, 180);
-        private readonly Color pink = Color.FromArgb(241, 138, 174);
+        private readonly Color backdrop = NeonPalette.Night;
+        private readonly Color card = NeonPalette.Panel;
+        private readonly Color mint = NeonPalette.Mint;
+        private readonly Color pink = NeonPalette.Pink;
         private readonly ComboBox priority = new ComboBox();
         private readonly ComboBox fonts = new ComboBox();
         private readonly ComboBox alignment = new ComboBox();
@@ -61,11 +61,11 @@ namespace Syvara.PcRemote
             AutoScaleMode = AutoScaleMode.Dpi;
 
             var header = new Panel { Dock = DockStyle.Top, Height = 104, Padding = new Padding(24, 16, 24, 8) };
-            header.Controls.Add(new Label { Text = "Okuma alanını değiştirmez. Burada Türkçe altyazının ekranda nasıl görüneceğini ayarlarsın.", Dock = DockStyle.Bottom, Height = 34, ForeColor = Color.FromArgb(185, 208, 207) });
+            header.Controls.Add(new Label { Text = "Okuma alanını değiştirmez. Burada Türkçe altyazının ekranda nasıl görüneceğini ayarlarsın.", Dock = DockStyle.Bottom, Height = 34, ForeColor = NeonPalette.Muted });
             header.Controls.Add(new Label { Text = "Altyazıyı kendine göre ayarla", Dock = DockStyle.Top, Height = 42, Font = new Font("Segoe UI", 21f, FontStyle.Bold), ForeColor = mint });
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 66, Padding = new Padding(20, 10, 20, 10), FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
-            var save = Button("Kaydet", mint, Color.FromArgb(11, 21, 24), 118);
+            var save = Button("Kaydet", mint, NeonPalette.MintInk, 118);
             var cancel = Button("Vazgeç", card, Color.White, 110);
             var reset = Button("Varsayılana dön", card, pink, 164);
             buttons.Controls.Add(save); buttons.Controls.Add(cancel); buttons.Controls.Add(reset);
@@ -96,7 +96,7 @@ namespace Syvara.PcRemote
                 UsePcStyle(); current.XPercent = px; current.YPercent = py; current.Normalize();
                 SyncControls(); Changed();
             };
-            var guidance = new Label { Dock = DockStyle.Bottom, Height = 138, ForeColor = Color.FromArgb(185, 208, 207), Padding = new Padding(0, 14, 0, 0), Text = "ÖNİZLEME · ALTYAZI ÇIKIŞ ALANI\r\nYazı kutusunu tutup sürükle. Seçili ekranın oranı korunur.\r\n\r\nOyundan okunacak bölgeyi ana ekrandaki “Okuma alanı” ile ayrı seçersin." };
+            var guidance = new Label { Dock = DockStyle.Bottom, Height = 138, ForeColor = NeonPalette.Muted, Padding = new Padding(0, 14, 0, 0), Text = "ÖNİZLEME · ALTYAZI ÇIKIŞ ALANI\r\nYazı kutusunu tutup sürükle. Seçili ekranın oranı korunur.\r\n\r\nOyundan okunacak bölgeyi ana ekrandaki “Okuma alanı” ile ayrı seçersin." };
             // The Fill preview goes in before the bottom label for the same docking-order reason.
             previewArea.Controls.Add(preview);
             previewArea.Controls.Add(guidance);
@@ -111,7 +111,7 @@ namespace Syvara.PcRemote
             ConfigureDropdown(priority);
             priority.Items.AddRange(new object[] { "Telefon ayarlarını izle", "Bu PC’deki görünümü kullan" });
             AddField(controls, "Görünüm önceliği", priority, 66);
-            priorityNote.ForeColor = Color.FromArgb(185, 208, 207); priorityNote.Height = 92; priorityNote.Margin = new Padding(0, 2, 0, 8);
+            priorityNote.ForeColor = NeonPalette.Muted; priorityNote.Height = 92; priorityNote.Margin = new Padding(0, 2, 0, 8);
             controls.Controls.Add(priorityNote);
 
             enabled.Text = "Altyazıyı bu ekranda göster"; enabled.AutoSize = true; enabled.Margin = new Padding(0,2,0,12);
@@ -145,7 +145,7 @@ namespace Syvara.PcRemote
             styleRow.Controls.Add(bold); styleRow.Controls.Add(outline);
             controls.Controls.Add(styleRow);
 
-            controls.Controls.Add(new Label { Text = "Yazı rengi", Height = 25, ForeColor = Color.FromArgb(185, 208, 207), Margin = new Padding(0, 0, 0, 0) });
+            controls.Controls.Add(new Label { Text = "Yazı rengi", Height = 25, ForeColor = NeonPalette.Muted, Margin = new Padding(0, 0, 0, 0) });
             FlowLayoutPanel colors = new FlowLayoutPanel { Height = 42, WrapContents = false, Margin = new Padding(0, 0, 0, 8) };
             Color[] swatches = { Color.White, mint, pink, Color.FromArgb(255, 225, 143) };
             foreach (Color swatch in swatches)
@@ -212,7 +212,7 @@ namespace Syvara.PcRemote
                 // Index is -1 when the box draws with no item, such as an empty selection.
                 if (e.Index < 0) return;
                 bool selected = (e.State & DrawItemState.Selected) != 0;
-                using (SolidBrush b = new SolidBrush(selected ? Color.FromArgb(39, 77, 70) : backdrop)) e.Graphics.FillRectangle(b, e.Bounds);
+                using (SolidBrush b = new SolidBrush(selected ? NeonPalette.PanelEdge : backdrop)) e.Graphics.FillRectangle(b, e.Bounds);
                 TextRenderer.DrawText(e.Graphics, control.Items[e.Index].ToString(), control.Font, new Rectangle(e.Bounds.X + 5, e.Bounds.Y, e.Bounds.Width - 10, e.Bounds.Height), selected ? mint : Color.White, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
             };
         }
@@ -236,7 +236,7 @@ namespace Syvara.PcRemote
         {
             NameInput(control, title);
             Panel panel = new Panel { Height = height, Margin = new Padding(0,6,0,0) };
-            Label label = new Label { Text = title, Dock = DockStyle.Top, Height = 25, ForeColor = Color.FromArgb(185, 208, 207) };
+            Label label = new Label { Text = title, Dock = DockStyle.Top, Height = 25, ForeColor = NeonPalette.Muted };
             control.Dock = DockStyle.Top; control.BackColor = backdrop; control.ForeColor = Color.White;
             panel.Controls.Add(control); panel.Controls.Add(label); parent.Controls.Add(panel);
         }
@@ -249,8 +249,8 @@ namespace Syvara.PcRemote
             pair.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); pair.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             // The two rows total 59px, within the 66px pair height.
             pair.RowStyles.Add(new RowStyle(SizeType.Absolute, 27)); pair.RowStyles.Add(new RowStyle(SizeType.Absolute, 32));
-            pair.Controls.Add(new Label { Text = left, Dock = DockStyle.Fill, ForeColor = Color.FromArgb(185, 208, 207) }, 0, 0);
-            pair.Controls.Add(new Label { Text = right, Dock = DockStyle.Fill, ForeColor = Color.FromArgb(185, 208, 207) }, 1, 0);
+            pair.Controls.Add(new Label { Text = left, Dock = DockStyle.Fill, ForeColor = NeonPalette.Muted }, 0, 0);
+            pair.Controls.Add(new Label { Text = right, Dock = DockStyle.Fill, ForeColor = NeonPalette.Muted }, 1, 0);
             first.Dock = DockStyle.Fill; second.Dock = DockStyle.Fill;
             first.Margin = new Padding(0,0,12,0); second.Margin = new Padding(0);
             pair.Controls.Add(first, 0, 1); pair.Controls.Add(second, 1, 1);

@@ -18,7 +18,7 @@ namespace Syvara.PcRemote {
         /// A zero or negative size falls back to 1920×1080 so the aspect ratio in OnPaint is never
         /// divided by zero.
         /// </summary>
-        public CaptionPreview(Size size) { displaySize = size.Width > 0 && size.Height > 0 ? size : new Size(1920,1080); DoubleBuffered = true; BackColor = Color.FromArgb(11,21,24); Cursor = Cursors.SizeAll; MinimumSize = new Size(160,120); SetStyle(ControlStyles.ResizeRedraw | ControlStyles.OptimizedDoubleBuffer, true); AccessibleName = "Altyazı çıkış alanı önizlemesi"; }
+        public CaptionPreview(Size size) { displaySize = size.Width > 0 && size.Height > 0 ? size : new Size(1920,1080); DoubleBuffered = true; BackColor = NeonPalette.Night; Cursor = Cursors.SizeAll; MinimumSize = new Size(160,120); SetStyle(ControlStyles.ResizeRedraw | ControlStyles.OptimizedDoubleBuffer, true); AccessibleName = "Altyazı çıkış alanı önizlemesi"; }
         /// <summary>
         /// Copies the style, so later edits to the caller's object have no effect until SetStyle is
         /// called again.
@@ -31,8 +31,8 @@ namespace Syvara.PcRemote {
             base.OnPaint(e); Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; float maxWidth = Math.Max(1, ClientSize.Width - 4), maxHeight = Math.Max(1, ClientSize.Height - 4), aspect = (float)displaySize.Width / displaySize.Height, width = Math.Min(maxWidth, maxHeight * aspect), height = width / aspect; scene = new RectangleF((ClientSize.Width - width) / 2f, (ClientSize.Height - height) / 2f, width, height);
             using (var bg = new LinearGradientBrush(scene, Color.FromArgb(18, 47, 49), Color.FromArgb(8, 15, 25), 90f)) g.FillRectangle(bg, scene);
             var mountains = new[] { new PointF(scene.Left, scene.Bottom), new PointF(scene.Left, scene.Top + height * .62f), new PointF(scene.Left + width * .22f, scene.Top + height * .36f), new PointF(scene.Left + width * .46f, scene.Top + height * .69f), new PointF(scene.Left + width * .70f, scene.Top + height * .28f), new PointF(scene.Right, scene.Top + height * .63f), new PointF(scene.Right, scene.Bottom) };
-            using (var brush = new SolidBrush(Color.FromArgb(20,56,61))) g.FillPolygon(brush, mountains); using (var pen = new Pen(Color.FromArgb(53,94,91))) g.DrawRectangle(pen, scene.X, scene.Y, scene.Width, scene.Height);
-            using (var font = new Font("Segoe UI", 9f, FontStyle.Bold)) using (var brush = new SolidBrush(Color.FromArgb(163,243,180))) g.DrawString("SEÇİLİ EKRAN  ·  " + displaySize.Width + " × " + displaySize.Height, font, brush, scene.Left + 12f, scene.Top + 12f);
+            using (var brush = new SolidBrush(Color.FromArgb(20,56,61))) g.FillPolygon(brush, mountains); using (var pen = new Pen(NeonPalette.Line)) g.DrawRectangle(pen, scene.X, scene.Y, scene.Width, scene.Height);
+            using (var font = new Font("Segoe UI", 9f, FontStyle.Bold)) using (var brush = new SolidBrush(NeonPalette.Mint)) g.DrawString("SEÇİLİ EKRAN  ·  " + displaySize.Width + " × " + displaySize.Height, font, brush, scene.Left + 12f, scene.Top + 12f);
             // Scales the font by scene width over display width, with an 11 px floor for
             // legibility. For example, 32 px × 400 / 1920 is 6.7, which becomes 11.
             float captionWidth = (float)(scene.Width * style.WidthPercent / 100.0), fontSize = Math.Max(11f, (float)(style.FontSize * scene.Width / displaySize.Width));
@@ -44,12 +44,12 @@ namespace Syvara.PcRemote {
                 // Keeps the box inside the scene with a 2 px margin. Max is applied after Min, so
                 // a box wider than the scene is pinned to the left or top edge.
                 left = Math.Max(scene.Left + 2f, Math.Min(scene.Right - captionWidth - 2f, left)); top = Math.Max(scene.Top + 2f, Math.Min(scene.Bottom - captionHeight - 2f, top)); captionBox = new RectangleF(left, top, captionWidth, captionHeight);
-                if (!style.Enabled) using (var brush = new SolidBrush(Color.FromArgb(185,208,207))) g.DrawString("Altyazı bu ekranda gizli", captionFont, brush, captionBox);
+                if (!style.Enabled) using (var brush = new SolidBrush(NeonPalette.Muted)) g.DrawString("Altyazı bu ekranda gizli", captionFont, brush, captionBox);
                 else {
                     using (var brush = new SolidBrush(Color.FromArgb((int)(255 * style.BackgroundOpacity), 5, 10, 16))) g.FillRectangle(brush, captionBox);
                     using (var sf = new StringFormat { Alignment = style.Alignment == ContentAlignment.MiddleLeft ? StringAlignment.Near : style.Alignment == ContentAlignment.MiddleRight ? StringAlignment.Far : StringAlignment.Center, LineAlignment = StringAlignment.Center })
                     using (var path = new GraphicsPath()) { var textRect = new RectangleF(captionBox.X + 8f, captionBox.Y + 6f, captionBox.Width - 16f, captionBox.Height - 12f); path.AddString("Girdiğin dünya değişir.\nSYVOVAN seninle kalır.", captionFont.FontFamily, (int)captionFont.Style, fontSize, textRect, sf); if (style.Outline) using (var pen = new Pen(Color.FromArgb(5,10,16), Math.Max(1f, fontSize * .10f)) { LineJoin = LineJoin.Round }) g.DrawPath(pen, path); using (var brush = new SolidBrush(style.TextColor)) g.FillPath(brush, path); }
-                    using (var pen = new Pen(Color.FromArgb(200,163,243,180))) { pen.DashStyle = DashStyle.Dash; g.DrawRectangle(pen, captionBox.X, captionBox.Y, captionBox.Width, captionBox.Height); }
+                    using (var pen = new Pen(Color.FromArgb(200, NeonPalette.Mint))) { pen.DashStyle = DashStyle.Dash; g.DrawRectangle(pen, captionBox.X, captionBox.Y, captionBox.Width, captionBox.Height); }
                 }
             }
         }
