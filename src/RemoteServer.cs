@@ -45,11 +45,11 @@ namespace Syvara.PcRemote
                 // The start is backdated five minutes to tolerate clock skew. The certificate
                 // lives two days, and CertificateRenewalRequired turns true one hour before it
                 // expires.
-                X509Certificate2 values = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(2));
+                X509Certificate2 selfSigned = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(2));
                 // The certificate goes through a PFX round-trip so SslStream on Windows gets a
                 // usable private key. The intermediate certificate is disposed either way.
-                try { cert = new X509Certificate2(values.Export(X509ContentType.Pfx), (string)null, X509KeyStorageFlags.UserKeySet); }
-                finally { values.Dispose(); }
+                try { cert = new X509Certificate2(selfSigned.Export(X509ContentType.Pfx), (string)null, X509KeyStorageFlags.UserKeySet); }
+                finally { selfSigned.Dispose(); }
             }
 
             // The phone receives this SHA-256 hex digest in the pairing URI and can pin the
